@@ -566,6 +566,38 @@ namespace PinballPrototype
             }
         }
 
+        private void InitializeFrenzyMeterReferences()
+        {
+            if (frenzyMeterProjectionRect == null) return;
+            for (int side = 0; side < meterAnchors.Length; side++)
+            {
+                GameObject bar = GameObject.Find(side == 0 ? LeftBarObjectName : RightBarObjectName);
+                PinballFrenzyMeterLayout layout = bar != null ? bar.GetComponent<PinballFrenzyMeterLayout>() : null;
+                Image[] tracks = side == 0 ? leftFrenzyTrackImages : rightFrenzyTrackImages;
+                Image[] fills = side == 0 ? leftFrenzyFillImages : rightFrenzyFillImages;
+                bool complete = layout != null && tracks != null && fills != null
+                    && tracks.Length == MeterSegmentCount && fills.Length == MeterSegmentCount;
+                for (int segment = 0; complete && segment < MeterSegmentCount; segment++)
+                    complete = tracks[segment] != null && fills[segment] != null;
+                // A side is installed whole or not at all, so the projection never meets a missing segment.
+                if (!complete)
+                {
+                    Debug.LogWarning($"Frenzy meter {(side == 0 ? LeftBarObjectName : RightBarObjectName)} needs its bar object, PinballFrenzyMeterLayout and {MeterSegmentCount} track and fill Images.", this);
+                    continue;
+                }
+                meterAnchors[side] = bar.transform;
+                meterLayouts[side] = layout;
+                for (int segment = 0; segment < MeterSegmentCount; segment++)
+                {
+                    meterTrackImages[side, segment] = tracks[segment];
+                    meterFillImages[side, segment] = fills[segment];
+                    ConfigureMeterImage(tracks[segment], MeterTrackColor, out meterTrackRects[side, segment]);
+                    ConfigureMeterImage(fills[segment], Cyan, out meterFillRects[side, segment]);
+                    tracks[segment].enabled = fills[segment].enabled = false;
+                }
+            }
+        }
+
         private void ConfigureMeterImage(Image image, Color color, out RectTransform imageRect)
         {
             image.sprite = squareSprite; image.color = color; image.raycastTarget = false;

@@ -244,7 +244,7 @@ namespace PinballPrototype
 
             // Painted at once so the white flash appears on the hit frame, not one Update later.
             ApplyArtColors(1f);
-            PinballAudio.Play(IsBroken ? PinballSound.BreakableShatter : PinballSound.BreakableCrack, 1f, 1f);
+            PinballAudio.Play(IsBroken ? PinballSound.CrateBreak : PinballSound.CrateHit, 1f, 1f);
 
             // Broken fires before scoring and only in the call that sets IsBroken, and later calls
             // return early, so it fires at most once per reset.

@@ -161,7 +161,7 @@ namespace PinballPrototype
 
             PinballPaddleFocus paddleFocus = manager.GetComponent<PinballPaddleFocus>();
             if (paddleFocus != null)
-                paddleFocus.TryBeginFocus(this, ball, requireHighSpeed: true);
+                paddleFocus.TryBeginFocus(this, ball, hasUpperContact: true);
             if (inputHeld)
                 TryShoot(ball);
         }

@@ -9,6 +9,8 @@ namespace PinballPrototype
         Playing,
         GameOver,
         StageClear,
-        Overview
+        Overview,
+        EncounterPrepared,
+        Menu
     }
 }
