@@ -103,6 +103,11 @@ namespace UnityEngine
 
         internal Vector2 force;
         internal float torque;
+        internal HingeJoint2D stepHinge;   // set during a step when a hinge carries this body
+        internal Vector2 stepPivot;        // the hinge's world point during that step
+        internal float stepSpin;           // degrees/s the body turns by during the step
+
+        internal override void OnAttached() => Physics2D.Register(this);
 
         public Vector2 position
         {
@@ -124,7 +129,8 @@ namespace UnityEngine
             }
         }
 
-        public Vector2 worldCenterOfMass => position;
+        /// <summary>The area-weighted centre of the body's solid colliders (its position when it has none).</summary>
+        public Vector2 worldCenterOfMass => Physics2D.CenterOfMass(this);
 
         public void AddForce(Vector2 amount, ForceMode2D mode = ForceMode2D.Force)
         {
@@ -147,6 +153,8 @@ namespace UnityEngine
         public Vector2 offset { get; set; }
         public PhysicsMaterial2D sharedMaterial { get; set; }
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
+
+        internal override void OnAttached() => Physics2D.Register(this);
 
         public Bounds bounds => Physics2D.ShapeOf(this).Bounds();
 
@@ -181,21 +189,32 @@ namespace UnityEngine
         internal float referenceAngle;
         internal bool referenceSet;
 
-        /// <summary>The body's angle from where the joint started, in degrees.</summary>
+        /// <summary>
+        /// The hinge's angle from where the joint started, in degrees. It runs opposite to the body's rotation
+        /// (PinballFlipper negates its angle range to get the limits): turning the body +10 degrees gives -10.
+        /// </summary>
         public float jointAngle
         {
             get
             {
                 Rigidbody2D body = GetComponent<Rigidbody2D>();
-                return body == null ? 0f : Mathf.DeltaAngle(ReferenceAngle(body), body.rotation);
+                return body == null ? 0f : Mathf.DeltaAngle(RelativeAngle(body), ReferenceAngle(body));
             }
         }
 
+        /// <summary>The body's rotation relative to the connected body (or the world).</summary>
+        internal float RelativeAngle(Rigidbody2D body) => body.rotation - (connectedBody != null ? connectedBody.rotation : 0f);
+
+        /// <summary>The relative angle when the joint was first used, which jointAngle counts from.</summary>
         internal float ReferenceAngle(Rigidbody2D body)
         {
-            if (!referenceSet) { referenceAngle = body.rotation; referenceSet = true; }
+            if (!referenceSet) { referenceAngle = RelativeAngle(body); referenceSet = true; }
             return referenceAngle;
         }
+
+        /// <summary>The world point the body's anchor is held at.</summary>
+        internal Vector2 ConnectedPoint =>
+            connectedBody != null ? (Vector2)connectedBody.transform.TransformPoint(connectedAnchor) : connectedAnchor;
     }
 
     public static partial class Physics2D
