@@ -205,17 +205,22 @@ namespace UnityEngine
 
         private static void EndOfFrame()
         {
-            foreach (var entry in pendingDestroys.ToList())
-            {
-                if (entry.time > Time.time + 1e-5f) continue;
-                pendingDestroys.Remove(entry);
-                if (!entry.target.destroyed) DestroyNow(entry.target);
-            }
+            DestroyDue();
             if (pendingScene != null)
             {
                 string scene = pendingScene;
                 pendingScene = null;
                 LoadScene(scene);
+            }
+        }
+
+        private static void DestroyDue()
+        {
+            foreach (var entry in pendingDestroys.ToList())
+            {
+                if (entry.time > Time.time + 1e-5f) continue;
+                pendingDestroys.Remove(entry);
+                if (!entry.target.destroyed) DestroyNow(entry.target);
             }
         }
 
@@ -292,6 +297,9 @@ namespace UnityEngine
             List<MonoBehaviour> loaded = behaviours.Skip(firstNew).ToList();
             foreach (MonoBehaviour behaviour in loaded.OrderBy(Order)) Sync(behaviour);
             SceneManager.RaiseLoaded(scene);
+            // Objects destroyed while the scene loads (a duplicate singleton destroying itself in Awake) are gone
+            // before the next frame, so they get no Start or Update.
+            DestroyDue();
         }
 
         internal static void SetFocus(bool focused)

@@ -198,9 +198,10 @@ namespace UnityEngine
         public Transform transform => owner?.transform;
         public string tag { get => owner.tag; set => owner.tag = value; }
 
+        /// <summary>A component's name is its game object's name.</summary>
         public override string name
         {
-            get => base.name;
+            get => owner != null ? owner.name : base.name;
             set { if (owner != null) owner.name = value; else base.name = value; }
         }
 
