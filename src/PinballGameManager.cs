@@ -701,7 +701,7 @@ namespace PinballPrototype
                     : string.Empty;
             if (statusText != null)
             {
-                statusText.text = string.Empty;
+                statusText.text = transientNotice;
             }
         }
 

@@ -19,7 +19,7 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        internal static readonly List<string> started = new List<string>();
+        internal static readonly List<string> startedClips = new List<string>();
         private bool playing;
         private float startedAt;
 
@@ -40,14 +40,14 @@ namespace UnityEngine
             if (clip == null) return;
             playing = true;
             startedAt = Time.unscaledTime;
-            started.Add(clip.name);
+            startedClips.Add(clip.name);
         }
 
         public void Stop() => playing = false;
 
         public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
         {
-            if (oneShot != null) started.Add(oneShot.name);
+            if (oneShot != null) startedClips.Add(oneShot.name);
         }
     }
 }

@@ -329,7 +329,7 @@ namespace UnityEngine
             EngineHost.QuitRequested = false;
             EngineHost.ErrorCount = 0;
             InputState.Reset();
-            AudioSource.started.Clear();
+            AudioSource.startedClips.Clear();
             Physics2D.ResetWorld();
         }
     }
@@ -374,8 +374,8 @@ namespace UnityEngine
         /// <summary>The names of the clips that audio sources started since the last call.</summary>
         public static string[] TakeStartedSounds()
         {
-            string[] sounds = AudioSource.started.ToArray();
-            AudioSource.started.Clear();
+            string[] sounds = AudioSource.startedClips.ToArray();
+            AudioSource.startedClips.Clear();
             return sounds;
         }
 

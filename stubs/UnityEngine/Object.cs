@@ -167,9 +167,9 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transformValue.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transformValue.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transformValue.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transformValue.ChildComponent<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transformValue.ChildComponents<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => transformValue.ParentComponent<T>(includeInactive);
 
         public void SetActive(bool value)
         {

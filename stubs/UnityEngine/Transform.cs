@@ -165,15 +165,15 @@ namespace UnityEngine
             }
         }
 
-        internal T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        internal T ChildComponent<T>(bool includeInactive) => ChildComponents<T>(includeInactive).FirstOrDefault();
 
-        internal T[] GetComponentsInChildren<T>(bool includeInactive) =>
+        internal T[] ChildComponents<T>(bool includeInactive) =>
             SelfAndDescendants()
                 .Where(t => includeInactive || t.gameObject.activeInHierarchy)
                 .SelectMany(t => t.gameObject.GetComponents<T>())
                 .ToArray();
 
-        internal T GetComponentInParent<T>(bool includeInactive)
+        internal T ParentComponent<T>(bool includeInactive)
         {
             for (Transform t = this; t != null; t = t.parentValue)
             {
