@@ -245,7 +245,7 @@ namespace PinballPrototype
                 RunTimeSeconds += Time.unscaledDeltaTime;
                 comboRemaining = Mathf.Max(0f, comboRemaining - Time.deltaTime);
                 if (comboRemaining <= 0f) comboCount = 0;
-                if (noticeTimer >= 0f) noticeTimer -= Time.deltaTime;
+                if (noticeTimer >= 0f && (noticeTimer -= Time.deltaTime) < 0f) transientNotice = string.Empty;
                 if (gemRespawnTimer >= 0f)
                 {
                     gemRespawnTimer -= Time.deltaTime;
@@ -278,7 +278,7 @@ namespace PinballPrototype
             State = PinballGameState.Playing;
             ball.Launch(GetSpawnPosition(), new Vector2(Mathf.Sin(angle), Mathf.Cos(angle)) * speed);
             stationaryTime = 0f; travelAnchor = ball.Body.position;
-            noticeTimer = InactiveTimer;
+            noticeTimer = InactiveTimer; transientNotice = string.Empty;
             FillCurrencyTargets(); RefreshUi();
             return true;
         }
