@@ -65,9 +65,42 @@ namespace PinballPrototype.Tests
         private static AudioSource Sound(string clip) => Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)
             .FirstOrDefault(source => source.isPlaying && source.clip != null && source.clip.name == clip);
 
+        /// <summary>A vector as text, so a mismatch shows its numbers.</summary>
         private static string V(Vector2 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.000}, {1:0.000})", v.x, v.y);
 
+        /// <summary>The angle off vertical, positive to the right.</summary>
         private static float Angle(Vector2 v) => Mathf.Atan2(v.x, v.y) * Mathf.Rad2Deg;
+
+        /// <summary>A flipper's turn, in degrees from level.</summary>
+        private static float Rest(PinballFlipper flipper) => Mathf.DeltaAngle(0f, flipper.GetComponent<Rigidbody2D>().rotation);
+
+        /// <summary>How many dashes of a flipper's focus guide are drawn.</summary>
+        private static int Guide(string side) => Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
+            .Count(dash => dash.name.StartsWith(side + " Aim Dash") && dash.enabled);
+
+        /// <summary>The launch direction (full power, 18) whose low arc passes through target.</summary>
+        private static Vector2 AimAt(Vector2 target)
+        {
+            Vector2 d = target - Ball.Body.position;
+            float v = PinballLauncher.MaximumLaunchSpeed, g = -Physics2D.gravity.y * Ball.Body.gravityScale;
+            float x = Mathf.Abs(d.x);
+            if (x < 1e-3f) return Vector2.up;
+            float tan = (v * v - Mathf.Sqrt(v * v * v * v - g * (g * x * x + 2f * d.y * v * v))) / (g * x);
+            return new Vector2(d.x < 0f ? -1f : 1f, tan).normalized;
+        }
+
+        /// <summary>Puts the ball just under a round bumper, moving up into it.</summary>
+        private static void PutBallOn(Vector2 bumper)
+        {
+            Ball.Body.position = bumper + new Vector2(0f, -0.5f);
+            Ball.Body.linearVelocity = new Vector2(0f, 2f);
+        }
+
+        /// <summary>The HUD's combo line ("" without a combo).</summary>
+        private static string ComboText => GameObject.Find("Combo").GetComponent<TMPro.TMP_Text>().text;
+
+        /// <summary>A presentation image's alpha.</summary>
+        private static float Alpha(string image) => GameObject.Find(image).GetComponent<UnityEngine.UI.Image>().color.a;
 
         [Fact]
         public void LaunchAimsOppositeThePullWithItsPreviewAndWallImpactsShakeAndSound()
@@ -118,8 +151,6 @@ namespace PinballPrototype.Tests
             Assert.Equal(shake, Camera.main.transform.position.x);
             Assert.Equal(0, EngineHost.ErrorCount);
         }
-
-        private static float Rest(PinballFlipper flipper) => Mathf.DeltaAngle(0f, flipper.GetComponent<Rigidbody2D>().rotation);
 
         [Fact]
         public void FlippersSwingOnKeysAndButtonsInPlayAndShootTheBallByReach()
@@ -197,21 +228,6 @@ namespace PinballPrototype.Tests
             Assert.Equal(0, EngineHost.ErrorCount);
         }
 
-        /// <summary>How many dashes of a flipper's focus guide are drawn.</summary>
-        private static int Guide(string side) => Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None)
-            .Count(dash => dash.name.StartsWith(side + " Aim Dash") && dash.enabled);
-
-        /// <summary>The launch direction (full power, 18) whose low arc passes through target.</summary>
-        private static Vector2 AimAt(Vector2 target)
-        {
-            Vector2 d = target - Ball.Body.position;
-            float v = PinballLauncher.MaximumLaunchSpeed, g = -Physics2D.gravity.y * Ball.Body.gravityScale;
-            float x = Mathf.Abs(d.x);
-            if (x < 1e-3f) return Vector2.up;
-            float tan = (v * v - Mathf.Sqrt(v * v * v * v - g * (g * x * x + 2f * d.y * v * v))) / (g * x);
-            return new Vector2(d.x < 0f ? -1f : 1f, tan).normalized;
-        }
-
         [Fact]
         public void GemsAppearAtLaunchCountDownExpireAndScoreWhenCollectedThenRefill()
         {
@@ -261,8 +277,8 @@ namespace PinballPrototype.Tests
             Assert.True(Until(() => Manager.Score > 0, 1f));
             float hit = Time.time;
 
-            // Its value (25) at x1, the flash (white, the glow at 1.8 times its alpha), the squash of the powered
-            // bumper's own visual, and the kick: the ball leaves faster than its bounce alone (0.35 of ~13.6) would send it.
+            // Its value (25) at x1, the flash (white, the glow at 1.8 times its alpha) and the kick: the ball leaves faster
+            // than its bounce alone (0.35 of ~13.6) would send it.
             Assert.Equal(25, Manager.Score);
             Assert.Contains("Combo: COMBO 01 / x1", Run("show"));
             Assert.Contains("ballBumperHit", Run("sounds"));
@@ -270,7 +286,8 @@ namespace PinballPrototype.Tests
             Assert.Equal(0.35f * 1.8f, bumper.accentVisuals[0].color.a, 3);
             Assert.True(Vector2.Dot(Ball.Body.linearVelocity, (Ball.Body.position - centre).normalized) > 4.76f + 4f);
 
-            // The same ball meeting it again inside 0.16 s counts nothing (nor flashes again); after that it counts again.
+            // The same ball meeting it again inside 0.16 s counts nothing (nor flashes again) while the powered bumper's
+            // own visual squashes and the flash ends; after that it counts again, raising the combo.
             Run("wait 0.03");
             PutBallOn(centre);
             Run("wait 0.03");
@@ -285,15 +302,6 @@ namespace PinballPrototype.Tests
             Assert.Contains("Combo: COMBO 02 / x1", Run("wait 0.1", "show"));
             Assert.Equal(0, EngineHost.ErrorCount);
         }
-
-        /// <summary>Puts the ball just under a round bumper, moving up into it.</summary>
-        private static void PutBallOn(Vector2 bumper)
-        {
-            Ball.Body.position = bumper + new Vector2(0f, -0.5f);
-            Ball.Body.linearVelocity = new Vector2(0f, 2f);
-        }
-
-        private static string ComboText => GameObject.Find("Combo").GetComponent<TMPro.TMP_Text>().text;
 
         [Fact]
         public void ComboStepsTheMultiplierEndsWithItsWindowAndAtAStageClearWhichComesOnlyInOrder()
@@ -338,8 +346,6 @@ namespace PinballPrototype.Tests
             Assert.Equal(string.Empty, ComboText);
             Assert.Equal(0, EngineHost.ErrorCount);
         }
-
-        private static float Alpha(string image) => GameObject.Find(image).GetComponent<UnityEngine.UI.Image>().color.a;
 
         [Fact]
         public void DrainOrEscapeCostsTheGateOnceAndReArmsUntilDefeatThenRRestartsTheRun()
