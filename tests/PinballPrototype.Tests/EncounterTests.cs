@@ -10,10 +10,9 @@ using Object = UnityEngine.Object;
 namespace PinballPrototype.Tests
 {
     /// <summary>Issue 6: bots, hits, elite and boss, dash, frenzy, loot and stages, played through the example's scene and commands.</summary>
-    public sealed class EncounterTests : EngineTest
+    public sealed class EncounterTests : HostTest
     {
         private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-        private readonly Host host;
 
         public EncounterTests()
         {
@@ -26,13 +25,6 @@ namespace PinballPrototype.Tests
         private static PinballEncounter Encounter => Manager.Encounter;
         private static PinballCombat Combat => Manager.Combat;
         private static PinballBall Ball => Manager.ball;
-
-        private string Run(params string[] commands)
-        {
-            var output = new StringWriter();
-            foreach (string command in commands) host.Execute(command, output);
-            return output.ToString();
-        }
 
         /// <summary>Pulls the ball down from its own screen point and lets go, once the game takes a launch.</summary>
         private void Launch()

@@ -10,19 +10,11 @@ using Xunit;
 namespace PinballPrototype.Tests
 {
     /// <summary>Issue 4: the main menu and the audio hub, played through the example's scenes and commands.</summary>
-    public sealed class MenuTests : EngineTest
+    public sealed class MenuTests : HostTest
     {
         private const string VolumeKey = "CrimsonRebound.AudioVolume";
-        private Host host;
 
         public MenuTests() => host = Host.Start();
-
-        private string Run(params string[] commands)
-        {
-            var output = new StringWriter();
-            foreach (string command in commands) host.Execute(command, output);
-            return output.ToString();
-        }
 
         private static string Scene => SceneManager.GetActiveScene().name;
 

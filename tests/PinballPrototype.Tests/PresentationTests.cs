@@ -10,19 +10,11 @@ using Xunit;
 namespace PinballPrototype.Tests
 {
     /// <summary>Issue 7: arena dynamics and presentation, played through the example's scenes and commands.</summary>
-    public sealed class PresentationTests : EngineTest
+    public sealed class PresentationTests : HostTest
     {
         private static readonly string[] Launch = { "mouse 960 500", "down left", "wait 0.1", "mouse 960 420", "wait 0.1", "up left", "wait 0.05" };
-        private Host host;
 
         public PresentationTests() => host = Host.Start(Scenes.Game);
-
-        private string Run(params string[] commands)
-        {
-            var output = new StringWriter();
-            foreach (string command in commands) host.Execute(command, output);
-            return output.ToString();
-        }
 
         private static PinballGameManager Manager => PinballGameManager.Instance;
         private static PinballBall Ball => Manager.ball;

@@ -10,10 +10,9 @@ using Object = UnityEngine.Object;
 namespace PinballPrototype.Tests
 {
     /// <summary>Issue 5: the table played from the start through the example's game scene and typed commands.</summary>
-    public sealed class TableTests : EngineTest
+    public sealed class TableTests : HostTest
     {
         private static readonly Vector2 Spawn = new Vector2(0f, -3.9188378f);
-        private readonly Host host;
 
         public TableTests()
         {
@@ -25,13 +24,6 @@ namespace PinballPrototype.Tests
 
         private static PinballGameManager Manager => PinballGameManager.Instance;
         private static PinballBall Ball => Manager.ball;
-
-        private string Run(params string[] commands)
-        {
-            var output = new StringWriter();
-            foreach (string command in commands) host.Execute(command, output);
-            return output.ToString();
-        }
 
         /// <summary>The `mouse` command for the screen point where the camera sees a table point.</summary>
         private static string Mouse(Vector2 world)

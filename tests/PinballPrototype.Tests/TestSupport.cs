@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using PinballExample;
 using UnityEngine;
 using Xunit;
 
@@ -20,5 +21,18 @@ namespace PinballPrototype.Tests
         public void Dispose() => EngineHost.Reset();
 
         protected static void Frames(float seconds) => EngineHost.Run(seconds);
+    }
+
+    /// <summary>A test that plays a scene through the example's host and its typed commands.</summary>
+    public abstract class HostTest : EngineTest
+    {
+        protected Host host;
+
+        protected string Run(params string[] commands)
+        {
+            var output = new StringWriter();
+            foreach (string command in commands) host.Execute(command, output);
+            return output.ToString();
+        }
     }
 }
