@@ -170,7 +170,6 @@ namespace UnityEngine
 
         internal static void Frame(float seconds)
         {
-            Time.frameCount++;
             Time.unscaledDeltaTime = seconds;
             Time.unscaledTime += seconds;
             Time.deltaTime = seconds * Time.timeScale;

@@ -196,7 +196,6 @@ namespace UnityEngine
 
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => owner?.transform;
-        public string tag { get => owner.tag; set => owner.tag = value; }
 
         /// <summary>A component's name is its game object's name.</summary>
         public override string name
@@ -217,7 +216,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string otherTag) => owner.CompareTag(otherTag);
     }
 
     public class Behaviour : Component

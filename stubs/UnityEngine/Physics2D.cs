@@ -54,7 +54,6 @@ namespace UnityEngine
         public Vector2 pointA { get; internal set; }
         public Vector2 pointB { get; internal set; }
         public Vector2 normal { get; internal set; }
-        public bool isOverlapped => distance < 0f;
     }
 
     public struct ContactPoint2D

@@ -49,7 +49,6 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -63,9 +62,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            Create(texture, rect, pivot, pixelsPerUnit);
-
         /// <summary>Local bounds in units, around the pivot.</summary>
         public Bounds bounds
         {
@@ -77,8 +73,6 @@ namespace UnityEngine
             }
         }
     }
-
-    public enum SpriteMeshType { FullRect, Tight }
 
     public sealed class Shader : Object
     {
@@ -137,7 +131,6 @@ namespace UnityEngine
         private Material materialValue;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public Material sharedMaterial { get => materialValue; set => materialValue = value; }
 
         /// <summary>Reading material gives the renderer its own copy, as Unity does.</summary>
@@ -210,7 +203,6 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
         public Vector3 GetPosition(int index) => positions[index];
-        public void SetPositions(Vector3[] points) { positions = (Vector3[])points.Clone(); }
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
@@ -278,12 +270,11 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public Color backgroundColor { get; set; }
 
         public static Camera main =>
-            Engine.FindAll<Camera>(false).FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
+            Engine.FindAll<Camera>(false).FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera"));
 
         public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height);
         public float aspect => pixelRect.height > 0f ? pixelRect.width / pixelRect.height : 1f;

@@ -11,8 +11,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name, int handle) { this.name = name; this.handle = handle; }
         public string name { get; }
         public int handle { get; }
-        public bool IsValid() => handle != 0;
-        public bool isLoaded => IsValid();
 
         public GameObject[] GetRootGameObjects()
         {
