@@ -76,6 +76,21 @@ namespace PinballPrototype.Tests
         private static int[] InSpawnOrder(System.Collections.Generic.Dictionary<int, int> healths, int count) =>
             healths.OrderBy(h => h.Key).Select(h => h.Value).Take(count).ToArray();
 
+        /// <summary>Breaks bots until the elite (or boss) comes, checking its circle warned first; the first bots' healths.</summary>
+        private int[] BreakBotsUntilTheEliteIsWarnedAndComes(int count)
+        {
+            var healths = new System.Collections.Generic.Dictionary<int, int>();
+            bool warned = false;
+            BreakBots(() =>
+            {
+                NoteSpawnHealth(healths);
+                warned |= GameObject.Find("Elite Spawn Circle") != null;
+                return Object.FindFirstObjectByType<PinballElite>() != null;
+            });
+            Assert.True(warned);
+            return InSpawnOrder(healths, count);
+        }
+
         private static PinballEnemy[] Bots() =>
             Object.FindObjectsByType<PinballEnemy>(FindObjectsSortMode.None).Where(b => b.isActiveAndEnabled).OrderBy(b => b.Position.y).ToArray();
 
@@ -199,16 +214,7 @@ namespace PinballPrototype.Tests
             Assert.Contains("ENEMIES LEFT 13", Run("show"));
 
             // Stage 4's first five bots are easy openers of 40; the rest have 60. After eight, the elite's circle opens first.
-            var healths = new System.Collections.Generic.Dictionary<int, int>();
-            bool warned = false;
-            BreakBots(() =>
-            {
-                NoteSpawnHealth(healths);
-                warned |= GameObject.Find("Elite Spawn Circle") != null;
-                return Object.FindFirstObjectByType<PinballElite>() != null;
-            });
-            Assert.True(warned);
-            Assert.Equal(new[] { 40, 40, 40, 40, 40, 60, 60, 60 }, InSpawnOrder(healths, 8));
+            Assert.Equal(new[] { 40, 40, 40, 40, 40, 60, 60, 60 }, BreakBotsUntilTheEliteIsWarnedAndComes(8));
             PinballElite elite = Object.FindFirstObjectByType<PinballElite>();
             Assert.Matches(@"elite \(-?0\.\d\d, 7\.\d\d\) health 240", Run("objects"));
             Assert.Contains("eliteSpawn", Run("sounds"));
@@ -382,16 +388,7 @@ namespace PinballPrototype.Tests
             Assert.Contains("ENEMIES LEFT 15", Run("show"));
 
             // Stage 5: fourteen bots (the first six easy openers of 40), then the boss of 420 after its warning circle.
-            var healths = new System.Collections.Generic.Dictionary<int, int>();
-            bool warned = false;
-            BreakBots(() =>
-            {
-                NoteSpawnHealth(healths);
-                warned |= GameObject.Find("Elite Spawn Circle") != null;
-                return Object.FindFirstObjectByType<PinballElite>() != null;
-            });
-            Assert.True(warned);
-            Assert.Equal(new[] { 40, 40, 40, 40, 40, 40, 60, 60, 60, 60 }, InSpawnOrder(healths, 10));
+            Assert.Equal(new[] { 40, 40, 40, 40, 40, 40, 60, 60, 60, 60 }, BreakBotsUntilTheEliteIsWarnedAndComes(10));
             Assert.Matches(@"boss \(-?0\.\d\d, 7\.\d\d\) health 420", Run("objects"));
             Assert.Contains("bossSpawn", Run("sounds"));
 
