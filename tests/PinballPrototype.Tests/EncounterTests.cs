@@ -14,12 +14,7 @@ namespace PinballPrototype.Tests
     {
         private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-        public EncounterTests()
-        {
-            host = Host.Start(Scenes.Game);
-            // The loot director draws crate spots from its own System.Random; seed it so every run places the same crates.
-            typeof(PinballLootDirector).GetField("random", Hidden).SetValue(Object.FindFirstObjectByType<PinballLootDirector>(), new System.Random(5));
-        }
+        public EncounterTests() => host = Host.Start(Scenes.Game);
 
         private static PinballGameManager Manager => PinballGameManager.Instance;
         private static PinballEncounter Encounter => Manager.Encounter;

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Reflection;
 using PinballExample;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,7 +20,7 @@ namespace PinballPrototype.Tests
             UnityEngine.Random.InitState(1234);
         }
 
-        public void Dispose() => EngineHost.Reset();
+        public virtual void Dispose() => EngineHost.Reset();
 
         protected static void Frames(float seconds) => EngineHost.Run(seconds);
     }
@@ -27,6 +29,25 @@ namespace PinballPrototype.Tests
     public abstract class HostTest : EngineTest
     {
         protected Host host;
+
+        /// <summary>
+        /// The loot director draws crate spots from its own System.Random; each scene the test loads gets it seeded,
+        /// so every run places the same crates.
+        /// </summary>
+        protected HostTest() => SceneManager.sceneLoaded += SeedLoot;
+
+        public override void Dispose()
+        {
+            SceneManager.sceneLoaded -= SeedLoot;
+            base.Dispose();
+        }
+
+        private static void SeedLoot(Scene scene, LoadSceneMode mode)
+        {
+            PinballLootDirector loot = UnityEngine.Object.FindFirstObjectByType<PinballLootDirector>();
+            if (loot == null) return;
+            typeof(PinballLootDirector).GetField("random", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(loot, new System.Random(5));
+        }
 
         protected string Run(params string[] commands)
         {
