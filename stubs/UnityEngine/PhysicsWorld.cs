@@ -1,8 +1,8 @@
 // Stand-in of Unity's 2D physics world: the fixed-step simulation, contact dispatch and shape queries, plain.
 // Each step: velocities integrate once (gravity, forces, damping as v = (v + a dt) / (1 + damping dt)), then bodies
 // move in as many substeps as keep the fastest one from skipping through a thin shape; after each substep
-// overlapping solid pairs are pushed apart and lose their closing speed. The contacts seen in the step are then
-// sent as trigger and collision messages (Enter / Stay, and Exit for pairs that stopped touching).
+// touching solid pairs are pushed apart where they overlap and lose their closing speed. The contacts seen in the
+// step are then sent as trigger and collision messages (Enter / Stay, and Exit for pairs that stopped touching).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -514,7 +514,9 @@ namespace UnityEngine
                             relativeVelocity = PointVelocity(bodyA, point) - PointVelocity(bodyB, point),
                         };
                     }
-                    if (!trigger && d.distance < 0f) Resolve(live, shapes, i, j, d, point);
+                    // Resolved in the substep it is seen (a touch closing in bounces now), so a velocity that the
+                    // step's collision messages set is what the bodies leave with.
+                    if (!trigger) Resolve(live, shapes, i, j, d, point);
                 }
             }
         }
@@ -527,7 +529,7 @@ namespace UnityEngine
             float invA = InverseMass(bodyA), invB = InverseMass(bodyB), sum = invA + invB;
             if (sum <= 0f) return;
             Vector2 n = -d.normal; // from B toward A
-            float depth = -d.distance;
+            float depth = Mathf.Max(0f, -d.distance);
             if (invA > 0f) Shift(live, shapes, bodyA, n * (depth * invA / sum));
             if (invB > 0f) Shift(live, shapes, bodyB, -n * (depth * invB / sum));
             float closing = Vector2.Dot(PointVelocity(bodyA, point) - PointVelocity(bodyB, point), n);

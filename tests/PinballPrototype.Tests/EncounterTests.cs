@@ -248,7 +248,7 @@ namespace PinballPrototype.Tests
             WaitUntil(() => Bots().Length == 1);
             Strike(Bots()[0].Position);
             Assert.Equal(0.25f, Combat.DashChargeNormalized, 3);
-            Strike(Bots()[0].Position);
+            Strike(Bots()[0].Position, seconds: 0.25f); // parked before it falls onto the crate below
             Assert.Equal(0.65f, Combat.DashChargeNormalized, 3);
             WaitUntil(() => Bots().Length == 2);
             Strike(Bots()[0].Position);

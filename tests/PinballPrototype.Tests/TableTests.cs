@@ -292,6 +292,24 @@ namespace PinballPrototype.Tests
             Run("wait 0.03");
             Assert.Equal(50, Manager.Score);
             Assert.Contains("Combo: COMBO 02 / x1", Run("wait 0.1", "show"));
+
+            // Dropped onto it from small heights, whichever part of a physics step it touches in, the ball leaves
+            // faster than it came in, pushed away by the kick.
+            float touch = bumper.GetComponent<CircleCollider2D>().radius + Ball.GetComponent<CircleCollider2D>().radius;
+            for (float drop = 0.1f; drop < 0.5f; drop += 0.05f)
+            {
+                Run("wait 0.2");
+                Ball.Body.position = centre + new Vector2(0.01f, touch + drop);
+                Ball.Body.linearVelocity = Vector2.zero;
+                float arrival = 0f;
+                for (int frame = 0; frame < 30 && Vector2.Dot(Ball.Body.linearVelocity, Ball.Body.position - centre) <= 0f; frame++)
+                {
+                    arrival = Ball.Body.linearVelocity.magnitude;
+                    Run("wait 0.0167");
+                }
+                float leaving = Vector2.Dot(Ball.Body.linearVelocity, (Ball.Body.position - centre).normalized);
+                Assert.True(leaving > arrival + 1f, $"dropped {drop:0.00}: arrived at {arrival:0.00}, left at {leaving:0.00}");
+            }
             Assert.Equal(0, EngineHost.ErrorCount);
         }
 
