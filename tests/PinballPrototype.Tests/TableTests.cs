@@ -17,8 +17,7 @@ namespace PinballPrototype.Tests
         public TableTests()
         {
             host = Host.Start(Scenes.Game);
-            // Loot crates land where an unseeded System.Random puts them (PinballLootDirector), in the ball's way or
-            // not; the table's tests leave them out so every run plays the same.
+            // Loot crates would stand in the ball's way here and there; the table's tests leave them out.
             Manager.GetComponent<PinballLootDirector>().enabled = false;
         }
 
