@@ -101,9 +101,12 @@ namespace PinballPrototype
                 // Slow motion is released on every change and taken again only when entering
                 // StageClear, so it never outlives that state.
                 ReleaseSlowMotion();
-                transitionPosition = basePosition;
-                transitionRotation = baseRotation;
-                transitionFieldOfView = baseFieldOfView;
+                // The base pose is already scaled toward the baseline; it is unscaled here so the
+                // motionIntensity scaling below gives it back on the state's first frame.
+                float unscale = motionIntensity > 0f ? 1f / motionIntensity : 0f;
+                transitionPosition = Vector3.LerpUnclamped(baselinePosition, basePosition, unscale);
+                transitionRotation = Quaternion.SlerpUnclamped(baselineRotation, baseRotation, unscale);
+                transitionFieldOfView = Mathf.LerpUnclamped(baselineFieldOfView, baseFieldOfView, unscale);
                 stateElapsed = 0f;
                 observedSession = manager.SessionNumber;
                 observedStage = stage;

@@ -144,11 +144,11 @@ namespace PinballPrototype
                 Time.unscaledDeltaTime * DefaultFillSpeed);
             damageFlashRemaining = Mathf.Max(0f, damageFlashRemaining - Time.unscaledDeltaTime);
             ApplyLayoutAndColors(displayedHealth);
-            // The frame image is not hidden here, so it stays visible and only the group alpha
-            // fades it.
-            trackImage.enabled = shouldShow;
-            fillImage.enabled = shouldShow;
-            healthLabel.enabled = shouldShow;
+            // Track, fill and label stay on until the group alpha reaches zero, so they fade with
+            // the frame, which is not hidden here.
+            trackImage.enabled = panelGroup.alpha > 0f;
+            fillImage.enabled = panelGroup.alpha > 0f;
+            healthLabel.enabled = panelGroup.alpha > 0f;
             healthLabel.text = "GATE";
         }
 

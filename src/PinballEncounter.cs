@@ -20,7 +20,8 @@ namespace PinballPrototype
         private void Start() { if (!EnsureInitialized()) { Debug.LogError("PinballEncounter requires a PinballGameManager.", this); enabled = false; } }
 
         private bool EnsureInitialized() {
-            if (manager == null) manager = GetComponent<PinballGameManager>() ?? PinballGameManager.Instance;
+            if (manager == null) manager = GetComponent<PinballGameManager>();
+            if (manager == null) manager = PinballGameManager.Instance;
             if (manager == null) return false;
             if (runtimeRoot == null) CreateRuntimeResources();
             // A changed session number on the manager means a new run, so all stage state is

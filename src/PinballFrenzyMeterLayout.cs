@@ -69,8 +69,8 @@ namespace PinballPrototype
             Bounds bounds = spriteRenderer.sprite.bounds;
             start = SpriteNormalizedToLocal(startOnSprite, bounds);
             end = SpriteNormalizedToLocal(endOnSprite, bounds);
-            // Flipping is applied after the sprite-space mapping by mirroring about the bounds
-            // centre, so the track follows a flipped image.
+            // Flipping is applied after the sprite-space mapping by mirroring about the pivot, as
+            // the renderer flips the image, so the track follows a flipped image.
             ApplySpriteFlip(ref start, bounds);
             ApplySpriteFlip(ref end, bounds);
         }
@@ -84,11 +84,11 @@ namespace PinballPrototype
 
         private void ApplySpriteFlip(ref Vector2 point, Bounds bounds)
         {
-            // Mirrors x across the centre: with the centre at 0.1, a point at 0.4 moves to -0.2.
+            // Mirrors x across the pivot, the local origin: a point at 0.4 moves to -0.4.
             if (spriteRenderer.flipX)
-                point.x = bounds.center.x * 2f - point.x;
+                point.x = -point.x;
             if (spriteRenderer.flipY)
-                point.y = bounds.center.y * 2f - point.y;
+                point.y = -point.y;
         }
 
         /// <summary>
@@ -106,13 +106,13 @@ namespace PinballPrototype
             Vector2 end = SpriteNormalizedToLocal(endOnSprite, bounds);
             if (editorSprite.flipX)
             {
-                start.x = bounds.center.x * 2f - start.x;
-                end.x = bounds.center.x * 2f - end.x;
+                start.x = -start.x;
+                end.x = -end.x;
             }
             if (editorSprite.flipY)
             {
-                start.y = bounds.center.y * 2f - start.y;
-                end.y = bounds.center.y * 2f - end.y;
+                start.y = -start.y;
+                end.y = -end.y;
             }
 
             Vector2 direction = end - start;

@@ -128,9 +128,14 @@ namespace PinballPrototype
                 }
 
                 // Tutorial dim leaves the lit HUD subtree bright so it
-                // stays legible alongside the dimmed board.
+                // stays legible alongside the dimmed board; one dimmed before gets its color back.
                 if (tutorialLitHudRoot != null && graphic.transform.IsChildOf(tutorialLitHudRoot))
                 {
+                    if (originalGraphicColors.TryGetValue(graphic, out Color litColor))
+                    {
+                        graphic.color = litColor;
+                        originalGraphicColors.Remove(graphic);
+                    }
                     continue;
                 }
 
@@ -145,9 +150,6 @@ namespace PinballPrototype
                     continue;
                 }
 
-                // A graphic seen before the tutorial set its lit root keeps its recorded original
-                // and is simply no longer overwritten, so it shows that recorded color until
-                // restore.
                 if (!originalGraphicColors.TryGetValue(graphic, out Color originalColor))
                 {
                     originalColor = graphic.color;

@@ -230,6 +230,14 @@ namespace PinballPrototype.Tests
             Assert.Equal(1f, first.r);
             Assert.InRange(first.g, 0.66f, 0.91f);
             Assert.NotEqual(first.g, leftFills[0].color.g);
+
+            // A flipped bar with its pivot at a corner: the image flips about the pivot, and the track with it.
+            SpriteRenderer rightBar = Find<SpriteRenderer>("BARRIGHT");
+            rightBar.sprite = Sprite.Create(rightBar.sprite.texture, rightBar.sprite.rect, Vector2.zero, rightBar.sprite.pixelsPerUnit);
+            Run("wait 0.02");
+            Vector2 size = rightBar.sprite.bounds.size;
+            Vector2 flippedStart = new Vector2(-0.239f * size.x, 0.318f * size.y), flippedEnd = new Vector2(-0.867f * size.x, 0.946f * size.y);
+            Near(ScreenFromCentre(rightBar.transform.TransformPoint(Vector2.Lerp(flippedStart, flippedEnd, 0.5f / 48f))), rightTracks[0].rectTransform.anchoredPosition, 0.5f);
             Assert.Equal(0, EngineHost.ErrorCount);
         }
 
@@ -467,7 +475,14 @@ namespace PinballPrototype.Tests
             Colour(Color.white, ball.color);
             Run("wait 3.6");
             Colour(floorColour * 0.38f, floor.color);
+            // Play starting under a tutorial dim gives a lit HUD root its own colour back; the board stays dim until it ends.
+            PinballOpeningDimming dimming = Manager.GetComponent<PinballOpeningDimming>();
+            dimming.SetTutorialDim(true, score.transform);
             Run(Launch);
+            Colour(Color.white, score.color);
+            Colour(floorColour * 0.38f, floor.color);
+            dimming.SetTutorialDim(false);
+            Run("wait 0.02");
             Colour(floorColour, floor.color);
             Colour(Color.white, score.color);
 
