@@ -214,7 +214,7 @@ namespace PinballPrototype
             // Knockback replaces the elite's velocity instead of adding to it, so repeated hits do
             // not stack speed.
             body.linearVelocity = knockbackDirection.normalized * EliteKnockbackSpeed;
-            AcceptDamage(dashHit ? HitScore : 20, dashHit, false);
+            AcceptDamage(dashHit ? 40 : 20, dashHit, false);
         }
 
         private void AcceptDamage(int damage, bool critical, bool returned)
@@ -269,7 +269,7 @@ namespace PinballPrototype
                 Color aimColor = Red;
                 // The opacity rises from .15 as the telegraph fills, and the centre line ends
                 // brighter than the side lines.
-                aimColor.a = Mathf.Lerp(.15f, index == 1 ? TelegraphDuration : .35f, fill);
+                aimColor.a = Mathf.Lerp(.15f, index == 1 ? .7f : .35f, fill);
                 line.color = aimColor;
             }
         }
