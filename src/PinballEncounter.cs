@@ -45,11 +45,11 @@ namespace PinballPrototype
             {
                 // Enemy clearance pads the spawn radius by 0.38, elite clearance by 0.55; with
                 // radius 0.65 a bot closer than 1.03 blocks the spot.
-                if (enemy != null && Vector2.Distance(enemy.Position, position) < radius + 0.38f) return false;
+                if (enemy != null && Vector2.Distance(enemy.Position, position) < radius + EnemyBodyRadius) return false;
             }
             foreach (PinballElite elite in elites)
             {
-                if (elite != null && Vector2.Distance(elite.Position, position) < radius + 0.55f) return false;
+                if (elite != null && Vector2.Distance(elite.Position, position) < radius + EliteBodyRadius) return false;
             }
             var filter = new ContactFilter2D();
             // Only layers that collide with the runtime root's layer are tested, so scenery on
@@ -223,11 +223,11 @@ namespace PinballPrototype
             if (Stage.EliteHealth == 0 || eliteSpawnedThisWave || spawnedThisWave < Stage.EliteAfterGrunts || ActiveEnemyCount >= Stage.ActiveLimit) return;
             // The first call only raises the warning and starts a 0.75 s telegraph; the elite
             // appears on a later frame.
-            if (!eliteWarning) { eliteWarning = true; eliteTelegraphRemaining = 0.75f; return; }
+            if (!eliteWarning) { eliteWarning = true; eliteTelegraphRemaining = TelegraphDuration; return; }
             eliteTelegraphRemaining = Mathf.Max(0f, eliteTelegraphRemaining - deltaTime);
             // The elite waits for both the telegraph and a clear 0.65 radius at its fixed spawn
             // point.
-            if (eliteTelegraphRemaining > 0f || !SpawnPositionIsClear(new Vector2(0f, 7.2f), 0.65f)) return;
+            if (eliteTelegraphRemaining > 0f || !SpawnPositionIsClear(new Vector2(0f, EliteSpawnY), EliteClearance)) return;
             SpawnElite();
         }
         private void SpawnElite()
@@ -237,7 +237,7 @@ namespace PinballPrototype
             if (eliteSpawnedThisWave || Stage.EliteHealth <= 0 || ActiveEnemyCount >= Stage.ActiveLimit) return;
             var go = new GameObject(Stage.IsBoss ? "Last Stand Boss" : "Crossover Elite");
             go.transform.SetParent(runtimeRoot.transform, false);
-            go.transform.position = new Vector2(0f, 7.2f);
+            go.transform.position = new Vector2(0f, EliteSpawnY);
             var elite = go.AddComponent<PinballElite>();
             elite.Initialize(this, Stage.EliteHealth, Stage.IsBoss);
             elites.Add(elite);
@@ -286,7 +286,7 @@ namespace PinballPrototype
             // Cleared afterwards in case a retired projectile did not remove itself.
             projectiles.Clear();
         }
-        private bool PortalIsClear(int portalIndex) { return SpawnPositionIsClear(PortalPosition(portalIndex), 0.65f); }
+        private bool PortalIsClear(int portalIndex) { return SpawnPositionIsClear(PortalPosition(portalIndex), PortalClearance); }
         /// <summary>
         /// Portal 0 is the west side at negative x; every other index maps to the east side.
         /// </summary>
@@ -402,10 +402,10 @@ namespace PinballPrototype
                     float distance = point.magnitude;
                     float alpha = square
                         ? 1f
-                        : Mathf.Clamp01((1f - distance) * resolution / 2f);
+                        : Mathf.Clamp01((1f - distance) * resolution / PixelAntialiasWidth);
                     // The ring cuts out the interior below radius 0.78 with the same two-pixel
                     // soft edge.
-                    if (ring) alpha *= Mathf.Clamp01((distance - .78f) * resolution / 2f);
+                    if (ring) alpha *= Mathf.Clamp01((distance - RingInnerRadius) * resolution / PixelAntialiasWidth);
                     pixels[y * resolution + x] = new Color(1f, 1f, 1f, alpha);
                 }
             }
@@ -413,7 +413,7 @@ namespace PinballPrototype
             // Passing true makes the texture non-readable after upload, freeing its CPU-side copy.
             texture.Apply(false, true);
             var sprite = Sprite.Create(texture, new Rect(0f, 0f, resolution, resolution),
-                Vector2.one * .5f, resolution);
+                Vector2.one * .5f, SpritePixelsPerUnit);
             sprite.name = spriteName;
             ownedResources.Add(sprite);
             ownedResources.Add(texture);
@@ -471,9 +471,9 @@ namespace PinballPrototype
         private void UpdatePortals(float deltaTime)
         {
             float eliteDiameter = Stage.IsBoss ? BossPortalDiameter : ElitePortalDiameter;
-            UpdateSpawnPortal(elitePortal, new Vector2(0f, 7.2f), eliteDiameter,
+            UpdateSpawnPortal(elitePortal, new Vector2(0f, EliteSpawnY), eliteDiameter,
                 !completed && eliteWarning,
-                1f - eliteTelegraphRemaining / 0.75f, deltaTime);
+                1f - eliteTelegraphRemaining / TelegraphDuration, deltaTime);
             for (int index = 0; index < spawnPortals.Length; index++)
             {
                 UpdateSpawnPortal(spawnPortals[index], PortalPosition(index),
@@ -600,16 +600,16 @@ namespace PinballPrototype
                 effect = new DeathEffect
                 {
                     Root = go,
-                    Rings = new SpriteRenderer[2],
+                    Rings = new SpriteRenderer[DeathRingCount],
                     Shards = new SpriteRenderer[DeathShardCount],
                     ShardGlows = new SpriteRenderer[DeathShardCount],
                     Velocities = new Vector2[DeathShardCount]
                 };
-                for (int index = 0; index < 2; index++)
+                for (int index = 0; index < DeathRingCount; index++)
                 {
                     Color ringColor = index == 0 ? DeathRingGlowColor : DeathRingCoreColor;
                     SpriteRenderer ring = CreateVisual(go.transform, "Crimson Impact Ring",
-                        ringSprite, Vector2.zero, Vector2.one * .3f, ringColor, 5);
+                        ringSprite, Vector2.zero, Vector2.one * DeathInitialScale, ringColor, 5);
                     if (index == 0) ring.sharedMaterial = deathRingGlowMaterialInstance;
                     effect.Rings[index] = ring;
                 }
@@ -617,12 +617,12 @@ namespace PinballPrototype
                 {
                     SpriteRenderer shardGlow = CreateVisual(go.transform,
                         "Crimson Particle Glow", circleSprite, Vector2.zero,
-                        Vector2.one * .12f * DeathParticleGlowScale,
+                        Vector2.one * DeathShardSize * DeathParticleGlowScale,
                         DeathParticleGlowColor, 6);
                     shardGlow.sharedMaterial = deathGlowMaterialInstance;
                     effect.ShardGlows[index] = shardGlow;
                     effect.Shards[index] = CreateVisual(go.transform,
-                        "Crimson Spark", circleSprite, Vector2.zero, Vector2.one * .12f,
+                        "Crimson Spark", circleSprite, Vector2.zero, Vector2.one * DeathShardSize,
                         DeathParticleCoreColor, 7);
                 }
                 deathEffects.Add(effect);
@@ -767,12 +767,12 @@ namespace PinballPrototype
         [Tooltip("Material that applies a solid radial fill to the enemy and boss ground ovals.")]
         private Material groundShadowMaterial;
 
-        private readonly List<PinballEnemy> enemies = new List<PinballEnemy>(6);
+        private readonly List<PinballEnemy> enemies = new List<PinballEnemy>(ActiveEnemyLimit);
         private readonly List<PinballElite> elites = new List<PinballElite>(1);
         private readonly List<PinballProjectile> projectiles = new List<PinballProjectile>();
-        private readonly List<DeathEffect> deathEffects = new List<DeathEffect>(6);
-        private readonly List<DamageEffect> damageEffects = new List<DamageEffect>(16);
-        private readonly Collider2D[] spawnOverlaps = new Collider2D[16];
+        private readonly List<DeathEffect> deathEffects = new List<DeathEffect>(MaximumDeathEffects);
+        private readonly List<DamageEffect> damageEffects = new List<DamageEffect>(MaximumDamageEffects);
+        private readonly Collider2D[] spawnOverlaps = new Collider2D[SpawnOverlapCapacity];
         private readonly List<UnityEngine.Object> ownedResources = new List<UnityEngine.Object>();
         private readonly SpawnPortal[] spawnPortals = new SpawnPortal[2];
         private PinballGameManager manager;
