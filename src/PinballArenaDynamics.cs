@@ -304,7 +304,7 @@ namespace PinballPrototype
                 manager.ball == null || !manager.ball.IsSimulated || other.attachedRigidbody != manager.ball.Body) return;
             SynchronizeSession();
             // Without an encounter, stage 1 is assumed, matching SynchronizeSession.
-            int expectedStage = manager.Encounter != null ? Mathf.Clamp(manager.Encounter.StageNumber, 1, 5) : 1;
+            int expectedStage = manager.Encounter != null ? Mathf.Clamp(manager.Encounter.StageNumber, 1, PinballEncounter.StageCount) : 1;
             // Never score a stale authored stage while a new CONFIRMED plan is waiting for Prepared.
             if (stageNumber != expectedStage || sessionNumber != manager.SessionNumber || layoutNeedsApply) return;
             if (portal) TryTravel(index);
@@ -323,7 +323,7 @@ namespace PinballPrototype
             manager.ball.Body.linearVelocity = boost.Direction * boost.Speed;
             manager.ball.Body.WakeUp();
             laneFlashes[lane] = LaneFlashDuration;
-            SpawnImpact(manager.ball.Body.position, ExitLookAhead, lane == 0 ? Cyan : Amber);
+            SpawnImpact(manager.ball.Body.position, .45f, lane == 0 ? Cyan : Amber);
         }
 
         private void TryTravel(int endpoint)
@@ -553,13 +553,13 @@ namespace PinballPrototype
             for (int side = 0; side < 2; side++)
             {
                 Vector2 start = new Vector2(side == 0 ? -1.45f : 1.5f, -1.35f), end = new Vector2(side == 0 ? -1.55f : 1.55f, -3.35f);
-                for (int stripe = 0; stripe < 5; stripe++)
+                for (int stripe = 0; stripe < ReturnStripeCount; stripe++)
                 {
                     // These five direction cues stay behind play; structural returns are authored physical walls.
-                    SpriteRenderer render = returnRoutes.transform.GetChild(side * 5 + stripe).GetComponent<SpriteRenderer>();
+                    SpriteRenderer render = returnRoutes.transform.GetChild(side * ReturnStripeCount + stripe).GetComponent<SpriteRenderer>();
                     // Stripes sit at the midpoints of five equal slices of each route: 10%, 30%,
                     // 50%, 70% and 90% of the way down.
-                    Vector2 point = Vector2.Lerp(start, end, (stripe + .5f) / 5f);
+                    Vector2 point = Vector2.Lerp(start, end, (stripe + .5f) / ReturnStripeCount);
                     render.transform.localPosition = new Vector3(point.x, point.y, WorldVisualZ);
                     render.transform.localScale = new Vector3(RouteStripeWidth, .14f, 1f);
                 }
@@ -732,8 +732,8 @@ namespace PinballPrototype
                     float pulse = (Mathf.Sin(visualClock * ChevronPulseRate - segment * ChevronPhaseStep) + 1f) * .5f;
                     Color textured = Color.Lerp(baseColor, Color.white, flash);
                     // Chevron alpha pulses between .2 and .8, and a fresh flash adds up to .2
-                    // more. The .2 here is the value of ImpactInitialDiameter.
-                    Color color = WithAlpha(textured, Mathf.Lerp(ImpactInitialDiameter, .8f, pulse) + flash * ImpactInitialDiameter);
+                    // more.
+                    Color color = WithAlpha(textured, Mathf.Lerp(.2f, .8f, pulse) + flash * .2f);
                     chevrons[index, segment * 2].color = chevrons[index, segment * 2 + 1].color = color;
                 }
             }
@@ -746,7 +746,7 @@ namespace PinballPrototype
                 portalRings[endpoint].transform.localRotation = Quaternion.Euler(0f, 0f, visualClock * PortalRotationRate * (endpoint % 2 == 0 ? 1f : -1f));
                 // Outlet rings are drawn at .7 of the inlet size, so the two ends of a pair read
                 // as different. A flash adds up to .1 to the scale.
-                portalRings[endpoint].transform.localScale = Vector3.one * (PortalDiameter * (inlet ? 1f : .7f) + Mathf.Sin(visualClock * FrenzyPulseRate / 4f + endpoint) * PortalPulseSize + flash * RouteStripeAlpha);
+                portalRings[endpoint].transform.localScale = Vector3.one * (PortalDiameter * (inlet ? 1f : .7f) + Mathf.Sin(visualClock * PortalPulseRate + endpoint) * PortalPulseSize + flash * .1f);
                 portalCores[endpoint].color = Color.Lerp(Charcoal, WithAlpha(color, .28f), flash);
             }
         }
@@ -808,7 +808,7 @@ namespace PinballPrototype
 
         private void SynchronizeSession(bool preparedBoundary = false)
         {
-            int expectedStage = manager.Encounter != null ? Mathf.Clamp(manager.Encounter.StageNumber, 1, 5) : 1;
+            int expectedStage = manager.Encounter != null ? Mathf.Clamp(manager.Encounter.StageNumber, 1, PinballEncounter.StageCount) : 1;
             // Nothing to do while session, stage and pending flag all match. Otherwise the reapply
             // waits below until a position-reset boundary is reached.
             if (sessionNumber == manager.SessionNumber && stageNumber == expectedStage && !layoutNeedsApply) return;
