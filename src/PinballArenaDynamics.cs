@@ -673,8 +673,8 @@ namespace PinballPrototype
 
         private static bool TryProjectMeterPoint(Transform anchor, Vector2 localPoint, Camera camera, RectTransform canvasRect, out Vector2 canvasPoint)
         {
-            Vector3 pointInCanvas = anchor.TransformPoint(new Vector3(localPoint.x, localPoint.y, 0f));
-            Vector3 screen = camera.WorldToScreenPoint(pointInCanvas);
+            Vector3 worldPoint = anchor.TransformPoint(new Vector3(localPoint.x, localPoint.y, 0f));
+            Vector3 screen = camera.WorldToScreenPoint(worldPoint);
             // Points on or behind the near plane have no usable screen position. The null camera
             // argument fits the Screen Space Overlay canvas.
             if (screen.z <= camera.nearClipPlane ||
@@ -730,10 +730,10 @@ namespace PinballPrototype
                     // The phase shifts .8 radians per chevron, so the brightness wave travels
                     // along the lane.
                     float pulse = (Mathf.Sin(visualClock * ChevronPulseRate - segment * ChevronPhaseStep) + 1f) * .5f;
-                    Color textured = Color.Lerp(baseColor, Color.white, flash);
+                    Color flashedColor = Color.Lerp(baseColor, Color.white, flash);
                     // Chevron alpha pulses between .2 and .8, and a fresh flash adds up to .2
                     // more.
-                    Color color = WithAlpha(textured, Mathf.Lerp(.2f, .8f, pulse) + flash * .2f);
+                    Color color = WithAlpha(flashedColor, Mathf.Lerp(.2f, .8f, pulse) + flash * .2f);
                     chevrons[index, segment * 2].color = chevrons[index, segment * 2 + 1].color = color;
                 }
             }
