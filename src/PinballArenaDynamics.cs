@@ -282,7 +282,7 @@ namespace PinballPrototype
 
         public void PulseImpact(Vector2 position, float strength)
         {
-            // Strictly crash-proof world-space Idea 1 pulse: a local-position root ring and children only.
+            // Strictly crash-proof world-space pulse: a local-position root ring and children only.
             // No UI camera raycast/projection or Time.time arithmetic participates without valid finite data.
             if (!isActiveAndEnabled || !built || manager == null ||
                 (!manager.EncounterActive && manager.State != PinballGameState.StageClear) ||
