@@ -262,7 +262,7 @@ namespace PinballPrototype
                 SpriteRenderer line = aimLines[index];
                 // The square sprite sits at the midpoint, is rotated so its up axis follows the
                 // shot direction, and is stretched in y to the full muzzle-to-target length.
-                line.transform.position = (Vector3)((muzzle + target) * .5f);
+                line.transform.position = (muzzle + target) * .5f;
                 line.transform.rotation = Quaternion.Euler(0, 0,
                     Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg - DegreesFromUp);
                 line.transform.localScale = new Vector3(AimWidth, direction.magnitude, 1f);
