@@ -450,15 +450,15 @@ namespace PinballPrototype
             // The tangent is the contact normal rotated by -90 degrees, a direction along the
             // obstacle surface.
             Vector2 tangent = new Vector2(nearestNormal.y, -nearestNormal.x);
-            float axis = Vector2.Dot(tangent, direction);
+            float alongTangent = Vector2.Dot(tangent, direction);
             // When travel is almost head-on to the obstacle (|dot| under 0.13) the tangent side is
             // ambiguous, so the preferred detour side decides; otherwise the bot keeps sliding the
             // way it already leans.
-            if (Mathf.Abs(axis) < AttackPositionTolerance)
+            if (Mathf.Abs(alongTangent) < AttackPositionTolerance)
             {
                 tangent *= preferredDetourSign;
             }
-            else if (axis < 0f)
+            else if (alongTangent < 0f)
             {
                 tangent = -tangent;
             }
