@@ -537,8 +537,8 @@ namespace PinballPrototype
             }
 
             int damage = isCritical
-                ? 40
-                : 20;
+                ? PinballCombat.CriticalHitDamage
+                : PinballCombat.NormalHitDamage;
             // The cooldown stops one sustained contact from dealing damage on every stay callback.
             hitCooldownRemaining = ContactCooldown;
             staggerRemaining = HitStaggerDuration;
