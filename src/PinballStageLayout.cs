@@ -191,10 +191,10 @@ namespace PinballPrototype
                 elite=Mathf.Min(elite,Vector2.Distance(p.Position,ElitePosition)-p.Radius-EliteRadius);
                 // Checks both spawn routes, from (-1.25, y) and (1.25, y) down to (0, -3.8). The
                 // start y is 3.6 on stage 1 and 7.15 otherwise.
-                for (int wall_index=-1; wall_index<=1; wall_index+=2)
+                for (int side=-1; side<=1; side+=2)
                 {
                     Vector2 start = new Vector2(
-                        wall_index * 1.25f, stage == 1 ? 3.6f : 7.15f);
+                        side * 1.25f, stage == 1 ? 3.6f : 7.15f);
                     route = Mathf.Min(route, DistanceToSegment(
                         p.Position, start, new Vector2(0, -3.8f)) - p.Radius - RouteRadius);
                 }
