@@ -127,7 +127,7 @@ namespace PinballPrototype
             {
                 // The title is only shown for stages 2–5. The first stage and the end of the run
                 // show none.
-                if (pendingStage <= FirstStageNumber || pendingStage > 5) return string.Empty;
+                if (pendingStage <= FirstStageNumber || pendingStage > PinballEncounter.StageCount) return string.Empty;
                 return string.Format("STAGE {0}", pendingStage);
             }
         }
@@ -364,7 +364,7 @@ namespace PinballPrototype
             // Only stage 5 is the final clear. Its end-of-run bonus is added before StageClear, so
             // it shows during the transition. StartNextStage then ends the run as a victory
             // instead of loading stage 6.
-            finalClearPending = stageNumber == 5;
+            finalClearPending = stageNumber == PinballEncounter.StageCount;
             if (finalClearPending)
             {
                 // The time bonus loses 5 points per second of run time and bottoms out at zero.
@@ -399,7 +399,7 @@ namespace PinballPrototype
             // This guard only allows pending stages 2–5. Anything else leaves the manager stuck in
             // StageClear.
             if (encounter == null || pendingStage < FirstStageNumber
-                + FirstStageNumber || pendingStage > 5) return;
+                + FirstStageNumber || pendingStage > PinballEncounter.StageCount) return;
             if (ball != null) ball.SetReady(GetSpawnPosition());
             encounter.BeginStage(pendingStage);
             pendingStage = 0;
@@ -425,7 +425,7 @@ namespace PinballPrototype
         public void CompleteEncounter()
         {
             if (encounter != null
-                && encounter.StageNumber == 5)
+                && encounter.StageNumber == PinballEncounter.StageCount)
                 CompleteStage(encounter.StageNumber);
         }
 
@@ -668,7 +668,7 @@ namespace PinballPrototype
         private void RefreshUi()
         {
             if (stageText != null && encounter != null)
-                stageText.text = string.Format("STAGE {0} / {1}", encounter.StageNumber, 5);
+                stageText.text = string.Format("STAGE {0} / {1}", encounter.StageNumber, PinballEncounter.StageCount);
             if (recordText != null)
             {
                 int minutes = Mathf.FloorToInt(RunTimeSeconds / 60f);
