@@ -85,7 +85,7 @@ namespace PinballPrototype
         /// Stage 1: 3 crates; stage 2: 4 crates; stage 3 and later: 5 crates.
         /// </summary>
         private int TargetCrates => Mathf.Clamp(
-            FirstStageCrates + CurrentStage - 1, 3, MaximumCrates);
+            FirstStageCrates + CurrentStage - 1, FirstStageCrates, MaximumCrates);
 
         private void LateUpdate()
         {
@@ -432,7 +432,7 @@ namespace PinballPrototype
             // Stage definitions cover only stages 1 to 5, so later stages reuse stage 5's spawn
             // height.
             float spawnY = PinballStageDefinition.Get(
-                Mathf.Clamp(CurrentStage, 1, 5)).SpawnY;
+                Mathf.Clamp(CurrentStage, 1, PinballEncounter.StageCount)).SpawnY;
             const float portalPadding = 1.45f;
             if (Vector2.Distance(position, new Vector2(-PortalX, spawnY)) < portalPadding
                 || Vector2.Distance(position, new Vector2(PortalX, spawnY)) < portalPadding
