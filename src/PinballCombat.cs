@@ -301,7 +301,7 @@ namespace PinballPrototype
             PinballBall ball = manager.ball;
             Vector2 direction = FindDashDirection(ball);
 
-            dashCharge = StartingFrenzyCharge;
+            dashCharge = 0f;
             nextDashTime = Time.time + (frenzyRemaining > 0f ? FrenzyDashRepeatDelay : DashRepeatDelay);
             criticalTargets.Clear();
             criticalBall = ball;
@@ -452,11 +452,11 @@ namespace PinballPrototype
                 observedSession = session;
                 observedStage = stage;
                 // The first stage begins with an empty dash charge; other stages start pre-charged.
-                dashCharge = stage == FirstStageNumber ? StartingFrenzyCharge : 1f;
+                dashCharge = stage == FirstStageNumber ? 0f : 1f;
                 frenzyCharge = StartingFrenzyCharge;
-                frenzyRemaining = StartingFrenzyCharge;
-                nextDashTime = StartingFrenzyCharge;
-                nextBumperChargeTime = StartingFrenzyCharge;
+                frenzyRemaining = 0f;
+                nextDashTime = 0f;
+                nextBumperChargeTime = 0f;
                 waitForDashRelease = true;
                 HideIndicator();
             }
@@ -487,7 +487,7 @@ namespace PinballPrototype
         {
             EndDashMotion();
             criticalBall = null;
-            criticalUntil = StartingFrenzyCharge;
+            criticalUntil = 0f;
             criticalTargets.Clear();
         }
 
@@ -497,7 +497,7 @@ namespace PinballPrototype
                 dashBall.SetGravitySuppressed(false);
 
             dashBall = null;
-            dashRemaining = StartingFrenzyCharge;
+            dashRemaining = 0f;
         }
 
         private void DrawIndicator(PinballBall ball, Vector2 direction)
@@ -558,7 +558,7 @@ namespace PinballPrototype
 
         private void HideIndicator()
         {
-            indicatorRemaining = StartingFrenzyCharge;
+            indicatorRemaining = 0f;
             if (dashIndicator != null)
                 dashIndicator.enabled = false;
         }
