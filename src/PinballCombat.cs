@@ -403,7 +403,7 @@ namespace PinballPrototype
                     // The rounded maximum stops the dash from pointing at or below horizontal. For
                     // example, a straight-down aim (0, -1) becomes (0, 0.2), which normalizes to
                     // straight up.
-                    Vector2 point = (Vector2)ray.GetPoint(enter);
+                    Vector2 point = ray.GetPoint(enter);
                     Vector2 candidate = point - origin;
                     // A cursor sitting on the ball leaves the direction straight up.
                     if (candidate.sqrMagnitude > MinimumDirectionSquared)
