@@ -250,7 +250,7 @@ namespace PinballPrototype
             // return early, so it fires at most once per reset.
             if (IsBroken)
                 Broken?.Invoke(this);
-            manager.RegisterBreakableHit((int)Math.Min((long)int.MaxValue, score));
+            manager.RegisterBreakableHit((int)Math.Min(int.MaxValue, score));
         }
 
         private void Update()
