@@ -111,9 +111,9 @@ namespace PinballPrototype
             var animation = new GameObject("Diamond Art");
             animation.transform.SetParent(transform, false);
             animationRoot = animation.transform;
-            var rotation = new GameObject("Diamond Turn");
-            rotation.transform.SetParent(animationRoot, false);
-            turnRoot = rotation.transform;
+            var turn = new GameObject("Diamond Turn");
+            turn.transform.SetParent(animationRoot, false);
+            turnRoot = turn.transform;
             // Only turnRoot is squashed for the spin; the animation root stays free for the spawn
             // animation.
             turnRoot.localScale = new Vector3(DiamondWidthScale, DiamondWidthScale, 1f);
