@@ -192,7 +192,7 @@ namespace PinballPrototype
             // times the multiplier only matters at high angles or after scaling.
             velocity.y = Mathf.Max(MinimumShotVerticalSpeed * combatSpeed, velocity.y);
             // Caps the final speed at 32 however large the combat multiplier grows.
-            return Vector2.ClampMagnitude(velocity, 32f);
+            return Vector2.ClampMagnitude(velocity, PinballBall.MaximumSpeed);
         }
 
         public bool IsBallInShotRange(PinballBall ball)
