@@ -335,17 +335,17 @@ namespace PinballPrototype
             overlayRect = overlayObject.transform as RectTransform;
 
             flipperGroup = CreatePrompt("Flipper Hint", font, FlipperHintText,
-                46.0f, PromptColor,
+                FlipperHintFontSize, PromptColor,
                 TextAlignmentOptions.Center, FlipperHintPosition,
                 new Vector2(1400.0f, 120.0f), new Vector2(0.5f, 0.5f),
                 out _);
             dashGroup = CreatePrompt("Dash Prompt", font, DashPromptText,
-                50.0f, PromptColor,
+                DashPromptFontSize, PromptColor,
                 TextAlignmentOptions.MidlineLeft, Vector2.zero,
                 new Vector2(900.0f, 120.0f), new Vector2(0.0f, 0.5f),
                 out dashPromptRect);
             frenzyGroup = CreatePrompt("Frenzy Prompt", font, FrenzyPromptText,
-                140.0f, FrenzyPromptColor,
+                FrenzyPromptFontSize, FrenzyPromptColor,
                 TextAlignmentOptions.Center, FrenzyPromptPosition,
                 new Vector2(1800.0f, 240.0f), new Vector2(0.5f, 0.5f),
                 out _);
