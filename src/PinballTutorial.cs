@@ -270,7 +270,7 @@ namespace PinballPrototype
             Canvas iconCanvas = icon.GetComponentInParent<Canvas>();
             // Overlay canvases convert with a null camera. Other render modes need their world
             // camera.
-            Camera pressCamera = iconCanvas != null &&
+            Camera iconCamera = iconCanvas != null &&
                 iconCanvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? iconCanvas.worldCamera
                     : null;
@@ -279,7 +279,7 @@ namespace PinballPrototype
             Vector3 rightCenter = icon.TransformPoint(
                 new Vector3(icon.rect.xMax, icon.rect.center.y, 0f));
             Vector2 screenPoint =
-                RectTransformUtility.WorldToScreenPoint(pressCamera, rightCenter);
+                RectTransformUtility.WorldToScreenPoint(iconCamera, rightCenter);
 
             // The overlay is itself ScreenSpaceOverlay, so a null camera is correct here. A failed
             // conversion leaves the last position in place.
