@@ -30,7 +30,7 @@ namespace PinballPrototype
         private static readonly Color TitleCardBackdropColor = new Color(0f, 0f, 0f, 0.78f);
         private static readonly Color PanelColor = new Color(0.055f, 0.025f, 0.045f, 0.97f);
         private static readonly Color Cream = new Color(0.96f, 0.88f, 0.77f);
-        private static readonly Color Cyan = new Color(0.72f, 0.20f, 0.27f);
+        private static readonly Color Crimson = new Color(0.72f, 0.20f, 0.27f);
         private static readonly Color Amber = new Color(0.91f, 0.63f, 0.30f);
         private static readonly Color ModalBackdropColor = new Color(0f, 0f, 0f, 0.58f);
         private static readonly Color ButtonHighlightColor = new Color(1f, 0.78f, 0.76f);
