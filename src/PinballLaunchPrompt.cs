@@ -95,13 +95,13 @@ namespace PinballPrototype
             if (worldCamera == null || canvasRect == null || promptRect == null)
                 return;
 
-            var viewportPoint = worldCamera.WorldToScreenPoint(manager.ball.transform.position);
+            var screenPoint = worldCamera.WorldToScreenPoint(manager.ball.transform.position);
             // A point at or behind the near plane projects mirrored or undefined, so the prompt is
             // hidden rather than placed. The null camera argument is what Screen Space Overlay
             // canvases require.
-            if (viewportPoint.z <= worldCamera.nearClipPlane
+            if (screenPoint.z <= worldCamera.nearClipPlane
                 || !RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                    canvasRect, new Vector2(viewportPoint.x, viewportPoint.y),
+                    canvasRect, new Vector2(screenPoint.x, screenPoint.y),
                     null, out var localPoint))
             {
                 promptText.enabled = false;
