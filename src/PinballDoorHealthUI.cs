@@ -73,7 +73,7 @@ namespace PinballPrototype
         Color healthColor = DefaultHealthColor;
 
         [SerializeField, Tooltip("Label center offset relative to the panel center.")]
-        Vector2 labelOffset = new Vector2(0f, 0f);
+        Vector2 labelOffset = new Vector2(0f, DefaultLabelOffsetY);
 
         [SerializeField, Tooltip("Text RectTransform size in Canvas units.")]
         Vector2 labelSize = new Vector2(DefaultHealthBarSize.x, DefaultHealthBarSize.y + 4f);
