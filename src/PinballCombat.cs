@@ -316,7 +316,7 @@ namespace PinballPrototype
             ball.SetGravitySuppressed(true);
             // Frenzy raises the dash speed by 1.6x, from 27 to 43.2, but the cap keeps the launch
             // speed at 32. Outside frenzy it stays at 27.
-            ball.Body.linearVelocity = direction * Mathf.Min(32f, DashSpeed * (frenzyRemaining > 0f ? FrenzySpeedMultiplier : 1f));
+            ball.Body.linearVelocity = direction * Mathf.Min(PinballBall.MaximumSpeed, DashSpeed * (frenzyRemaining > 0f ? FrenzySpeedMultiplier : 1f));
             ball.Body.WakeUp();
             DrawIndicator(ball, direction);
             manager.ReportImpact(ball.Body.position, DashImpactStrength);
@@ -355,7 +355,7 @@ namespace PinballPrototype
                 // that TryDash uses.
                 ball.Body.linearVelocity = Vector2.ClampMagnitude(
                     ball.Body.linearVelocity * FrenzySpeedMultiplier,
-                    32f);
+                    PinballBall.MaximumSpeed);
                 manager.ReportImpact(ball.Body.position, FrenzyImpactStrength);
             }
         }

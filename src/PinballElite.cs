@@ -214,7 +214,7 @@ namespace PinballPrototype
             // Knockback replaces the elite's velocity instead of adding to it, so repeated hits do
             // not stack speed.
             body.linearVelocity = knockbackDirection.normalized * EliteKnockbackSpeed;
-            AcceptDamage(dashHit ? 40 : 20, dashHit, false);
+            AcceptDamage(dashHit ? PinballCombat.CriticalHitDamage : PinballCombat.NormalHitDamage, dashHit, false);
         }
 
         private void AcceptDamage(int damage, bool critical, bool returned)
