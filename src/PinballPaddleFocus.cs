@@ -362,7 +362,7 @@ namespace PinballPrototype
             // The smaller extent makes the cast slightly narrower than the ball, so it does not
             // report contact at grazing edges.
             float halfExtent = Mathf.Min(ballCollider.bounds.extents.x, ballCollider.bounds.extents.y);
-            Vector2 actualPosition = position;
+            Vector2 predictedPosition = position;
             // The prediction runs on the rigidbody position, while dashes are drawn at the
             // transform position so they line up with the ball's rendering.
             Vector2 offset = (Vector2)focusedBall.transform.position - position;
@@ -383,13 +383,13 @@ namespace PinballPrototype
                     continue;
                 }
 
-                Vector2 target = actualPosition;
+                Vector2 target = predictedPosition;
                 PinballBall.AdvanceShotStep(
                     ref target, ref velocity, gravity, focusedBall.Body.linearDamping,
                     ShotPredictionStep);
-                Vector2 sweep = target - actualPosition;
+                Vector2 sweep = target - predictedPosition;
                 int hitCount = Physics2D.CircleCast(
-                    actualPosition, halfExtent, sweep.normalized, filter, castHits, sweep.magnitude);
+                    predictedPosition, halfExtent, sweep.normalized, filter, castHits, sweep.magnitude);
                 float impactDistance = sweep.magnitude;
                 for (int hitIndex = 0; hitIndex < hitCount; hitIndex++)
                 {
@@ -408,18 +408,18 @@ namespace PinballPrototype
                 }
                 if (blocked)
                 {
-                    target = actualPosition + sweep.normalized * impactDistance;
+                    target = predictedPosition + sweep.normalized * impactDistance;
                 }
 
                 dash.startColor = color;
                 dash.endColor = color;
-                Vector2 dashStart = actualPosition + offset;
+                Vector2 dashStart = predictedPosition + offset;
                 // Only part of each step is drawn, which leaves the gaps that make the line
                 // dashed.
-                Vector2 visibleEnd = Vector2.Lerp(actualPosition, target, DashVisibleFraction) + offset;
+                Vector2 visibleEnd = Vector2.Lerp(predictedPosition, target, DashVisibleFraction) + offset;
                 dash.SetPosition(0, new Vector3(dashStart.x, dashStart.y, z));
                 dash.SetPosition(1, new Vector3(visibleEnd.x, visibleEnd.y, z));
-                actualPosition = target;
+                predictedPosition = target;
             }
         }
 
